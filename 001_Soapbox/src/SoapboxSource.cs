@@ -178,7 +178,7 @@ namespace Soapbox
         public override bool CanDo(YougleSourceCaps Cap)
         {
             // Declares the POST capability; every other capability is left to the base class.
-            if (Cap == YougleSourceCaps.YSC_POST) return true;
+            if (Cap == YougleSourceCaps.post) return true;
             return base.CanDo(Cap);
         }
     }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace YougleSDK 
 {
-	public enum YougleSourceCaps {downloads, streaming, searching, embeddedplayback}
+	public enum YougleSourceCaps {downloads, streaming, searching, embeddedplayback, post}
 	public enum YougleSourceRating {children, teen, mature, adult}
 	public enum YougleSourceType {video, audio, picture, animation}
 

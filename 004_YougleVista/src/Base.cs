@@ -306,7 +306,7 @@ namespace YougleVista
         // Overrides default constructor
         public NullSource ()
         {
-            this._Rating = YougleSourceRating.General;
+            this._Rating = YougleSourceRating.children;
             this._Name = "No Sources Found";
             // Shown in place of a list that would otherwise be empty.
             this._Description = "You have no sources of this type. Try http://community.ixsato.com.au for new sources to add to Yougle Vista";
@@ -320,7 +320,7 @@ namespace YougleVista
     {
         public DownloadSource()
         {
-            this._Rating = YougleSourceRating.General;
+            this._Rating = YougleSourceRating.children;
             this._Name = "";
             this._Description = "";
         }
@@ -333,13 +333,13 @@ namespace YougleVista
 
             // Only exact upper-case "M", "T" or "A" change the rating. Anything else, including
             // null, stays General.
-            this._Rating = YougleSourceRating.General;
+            this._Rating = YougleSourceRating.children;
             if (Rate == "M")
-                this._Rating = YougleSourceRating.Mature;
+                this._Rating = YougleSourceRating.mature;
             if (Rate == "T")
-                this._Rating = YougleSourceRating.Teen;
+                this._Rating = YougleSourceRating.teen;
             if (Rate == "A")
-                this._Rating = YougleSourceRating.Adult;
+                this._Rating = YougleSourceRating.adult;
         }
     }
 

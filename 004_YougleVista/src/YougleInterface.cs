@@ -460,16 +460,16 @@ namespace YougleVista {
             LoadSettings();
 
             // Assume all sources are M at startup - if too slow, then we will show more later
-            ActiveProvider._CurrentRating = YougleSourceRating.M;
+            ActiveProvider._CurrentRating = YougleSourceRating.mature;
             if (ShowAdult) {
-                ActiveProvider._CurrentRating = YougleSourceRating.A;
+                ActiveProvider._CurrentRating = YougleSourceRating.adult;
             }
             switch (ParentalControlLevel) {
                 case 4:
-                    ActiveProvider._CurrentRating = YougleSourceRating.G;
+                    ActiveProvider._CurrentRating = YougleSourceRating.children;
                     break;
                 case 5:
-                    ActiveProvider._CurrentRating = YougleSourceRating.T;
+                    ActiveProvider._CurrentRating = YougleSourceRating.teen;
                     break;
             }
 
@@ -1384,31 +1384,31 @@ namespace YougleVista {
                 return;
             }
             foreach (YougleSource Source in Sources) {
-                if (Source._Rating == YougleSourceRating.A && ShowAdult == false) {
+                if (Source._Rating == YougleSourceRating.adult && ShowAdult == false) {
                     continue;
                 }
                 if ((AddInHost.Current != null) && (ShowAdult == false)) {
                     // Calculate the rating based on the whole .NET 'environment' settings
                     int RatingSetting = 0;
                     switch (Source._Rating) {
-                        case YougleSourceRating.G: RatingSetting = 4; break;
-                        case YougleSourceRating.T: RatingSetting = 5; break;
-                        case YougleSourceRating.M: RatingSetting = 6; break;
+                        case YougleSourceRating.children: RatingSetting = 4; break;
+                        case YougleSourceRating.teen: RatingSetting = 5; break;
+                        case YougleSourceRating.mature: RatingSetting = 6; break;
                     }
                     if (RatingSetting > ParentalControlLevel) {
                         continue; // disallowed by environment
                     }
                 }
-                if (_SourceType == 0 && Source._Type == YougleSourceType.Video) {
+                if (_SourceType == 0 && Source._Type == YougleSourceType.video) {
                     SourceList.Add(new YougleSourceObject(Source));
                 }
-                if (_SourceType == 1 && Source._Type == YougleSourceType.Audio) {
+                if (_SourceType == 1 && Source._Type == YougleSourceType.audio) {
                     SourceList.Add(new YougleSourceObject(Source));
                 }
-                if (_SourceType == 2 && Source._Type == YougleSourceType.Image) {
+                if (_SourceType == 2 && Source._Type == YougleSourceType.picture) {
                     SourceList.Add(new YougleSourceObject(Source));
                 }
-                if (_SourceType == 3 && Source._Type == YougleSourceType.Animation) {
+                if (_SourceType == 3 && Source._Type == YougleSourceType.animation) {
                     SourceList.Add(new YougleSourceObject(Source));
                 }
             }
@@ -1430,7 +1430,7 @@ namespace YougleVista {
                 }
             }
             ToDownload = Obj;
-            if (ActiveProvider.CanDo(YougleSourceCaps.Download) == false && ActiveProvider._Type != YougleSourceType.Image) {
+            if (ActiveProvider.CanDo(YougleSourceCaps.downloads) == false && ActiveProvider._Type != YougleSourceType.picture) {
                 _Feed.Error("Not Possible From "+ActiveProvider.Name);
                 return; // This source is not capable of downloading :(
             }
@@ -1480,7 +1480,7 @@ namespace YougleVista {
             // called when the YougleDownloader is not running
             string res = "";
 
-            if (ActiveProvider._Type == YougleSourceType.Image) {
+            if (ActiveProvider._Type == YougleSourceType.picture) {
                 // this is a picture - currently on one ...
                 ((YougleMovieObject)_Movies.Chosen).Save();
                 _Feed.Download("Download Complete");
@@ -1992,7 +1992,7 @@ namespace YougleVista {
             FirePropertyChanged("ShowDownloadOptions");
             if ((string)_DownloadFolders.Chosen != "[Cancel]") {
                 ToDownload = (YougleMovieObject)_Movies.Chosen;
-                if (ActiveProvider.CanDo(YougleSourceCaps.Download) == false) {
+                if (ActiveProvider.CanDo(YougleSourceCaps.downloads) == false) {
                     _Feed.Error("Not Possible From " + ActiveProvider.Name);
                     return; // This source is not capable of downloading :(
                 }

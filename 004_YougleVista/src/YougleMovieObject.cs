@@ -398,7 +398,7 @@ namespace YougleVista
 		{
 			try
 			{
-				if ((YougleInterface.ActiveProvider.CanDo(YougleSDK.YougleSourceCaps.YouglePlaysEmbedded)) && (YougleInterface.Active.FLVPlaybackMethod == 1))
+				if ((YougleInterface.ActiveProvider.CanDo(YougleSDK.YougleSourceCaps.embeddedplayback)) && (YougleInterface.Active.FLVPlaybackMethod == 1))
 				{
 					YougleSDK.YouglePage			Page = YougleInterface.ActiveProvider.Page(Mv.URLs[0].URL);
 
@@ -519,12 +519,12 @@ namespace YougleVista
 					return;
 				}
 
-				if (YougleInterface.ActiveProvider._Type == YougleSDK.YougleSourceType.Audio)
+				if (YougleInterface.ActiveProvider._Type == YougleSDK.YougleSourceType.audio)
 					YougleInterface._Feed.Message("Loading Audio Stream");
 
 				if (Microsoft.MediaCenter.Hosting.AddInHost.Current != null)
 				{
-					if (YougleInterface.ActiveProvider._Type == YougleSDK.YougleSourceType.Movie)
+					if (YougleInterface.ActiveProvider._Type == YougleSDK.YougleSourceType.video)
 					{
 						if ((Param.ToLower().IndexOf("flv") != -1) || (PickedFormat == "video/flv"))
 						{
@@ -540,7 +540,7 @@ namespace YougleVista
 						}
 					}
 					else
-						if (YougleInterface.ActiveProvider._Type == YougleSDK.YougleSourceType.Audio)
+						if (YougleInterface.ActiveProvider._Type == YougleSDK.YougleSourceType.audio)
 						{
 							Microsoft.MediaCenter.Hosting.AddInHost.Current.MediaCenterEnvironment.PlayMedia(Microsoft.MediaCenter.MediaType.Audio, Param, false);
 						}
@@ -558,7 +558,7 @@ namespace YougleVista
 				{
 					try
 					{
-						if (YougleInterface.ActiveProvider._Type == YougleSDK.YougleSourceType.Picture)
+						if (YougleInterface.ActiveProvider._Type == YougleSDK.YougleSourceType.picture)
 						{
 							Dictionary<string, object>		SubList = new Dictionary<string, object>();
 							
