@@ -115,6 +115,7 @@ namespace Soapbox
                 HttpWebResponse wres = (HttpWebResponse)wreq.GetResponse();
                 TextReader streamReader = new StreamReader(wres.GetResponseStream());
                 String feed = streamReader.ReadToEnd();
+                wres.Close();
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(feed);
                 XmlNodeList list = doc.GetElementsByTagName("item");
