@@ -1,0 +1,251 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Microsoft.MediaCenter;
+using Microsoft.MediaCenter.Hosting;
+using Microsoft.MediaCenter.UI;
+using Microsoft.Win32;
+using Xunit;
+using YougleVista;
+
+namespace Yougle.Tests
+{
+	// The add-in's tests share one host, one web stand-in and the add-in's folders: they run
+	// one at a time, and the web stand-in stops after the last.
+	[CollectionDefinition("Add-in")]
+	public class AddInCollection : ICollectionFixture<AddInCollection>, IDisposable
+	{
+		public void Dispose()
+		{
+			Host.Stop();
+		}
+	}
+
+	// Runs the add-in the way the start command does: the web stand-in as its own process
+	// (reached through http_proxy), the add-in's folders and InstallLocation set up, and each
+	// launch through the host stand-in's Main on its own thread.
+	public static class Host
+	{
+		public static readonly string Top = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../"));
+		public static readonly string Bin = Top + "bin/";
+		public static readonly string AddIn = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/IxsaTo/Yougle Vista/";
+		public static readonly string Sources = AddIn + "Sources/";
+		public static readonly string WebRoot = Path.Combine(Path.GetTempPath(), "yougle-web-" + Process.GetCurrentProcess().Id) + "/";
+		static readonly List<string> requests = new List<string>();
+		static readonly StringBuilder output = new StringBuilder();
+		static Process web;
+		static Thread host;
+
+		static Host()
+		{
+			if (Directory.Exists(AddIn))
+				Directory.Delete(AddIn, true);
+			Directory.CreateDirectory(Sources);
+			File.Copy(Bin + "Soapbox.dll", Sources + "Soapbox.dll");
+			Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\IxsaTo\Yougle Vista", "InstallLocation", Bin);
+
+			Copy(Top + "stubs/WebServer/sample/", WebRoot);
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			int port = ((IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+			web = new Process();
+			web.StartInfo = new ProcessStartInfo("mono", "\"" + Bin + "WebServer.exe\" \"" + WebRoot + "\" " + port);
+			web.StartInfo.UseShellExecute = false;
+			web.StartInfo.RedirectStandardOutput = true;
+			List<string> printed = requests; // the handler must not wait for this type's initializer
+			web.OutputDataReceived += delegate (object s, DataReceivedEventArgs e) { lock (printed) if (e.Data != null) printed.Add(e.Data); };
+			web.Start();
+			web.BeginOutputReadLine();
+			WaitFor(() => Requests().Count > 0);
+			Console.SetOut(new Capture());
+			Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + port + "/");
+			WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port + "/");
+		}
+
+		public static void Stop()
+		{
+			web.Kill();
+			Directory.Delete(WebRoot, true);
+		}
+
+		static void Copy(string from, string to)
+		{
+			foreach (string dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
+				Directory.CreateDirectory(to + dir.Substring(from.Length));
+			foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+				File.Copy(file, to + file.Substring(from.Length), true);
+		}
+
+		class Capture : TextWriter
+		{
+			public override Encoding Encoding { get { return Encoding.UTF8; } }
+			public override void Write(char value) { lock (output) output.Append(value); }
+			public override void Write(string value) { lock (output) output.Append(value); }
+		}
+
+		// What the stand-ins printed: pages, dialogs, playback.
+		public static string Output()
+		{
+			lock (output)
+				return output.ToString();
+		}
+
+		// What the web stand-in was asked for since the last launch.
+		public static List<string> Requests()
+		{
+			lock (requests)
+				return new List<string>(requests);
+		}
+
+		// Adds a file to the web stand-in's folder: <host>/<path>.
+		public static void Serve(string hostAndPath, byte[] content)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(WebRoot + hostAndPath));
+			File.WriteAllBytes(WebRoot + hostAndPath, content);
+		}
+
+		public static void Serve(string hostAndPath, string content)
+		{
+			Serve(hostAndPath, Encoding.UTF8.GetBytes(content));
+		}
+
+		public static void InstallTestSources()
+		{
+			File.Copy(Top + "tests/TestSources/bin/TestSources.dll", Sources + "TestSources.dll", true);
+		}
+
+		public static void WaitFor(Func<bool> condition)
+		{
+			Stopwatch watch = Stopwatch.StartNew();
+			while (!condition())
+			{
+				Assert.True(watch.ElapsedMilliseconds < 30000, "timed out");
+				Thread.Sleep(100);
+			}
+		}
+
+		// Runs a call on the application thread, as a page would, and waits for it.
+		public static T OnApp<T>(Func<T> call)
+		{
+			T result = default(T);
+			Exception error = null;
+			ManualResetEvent done = new ManualResetEvent(false);
+			Application.DeferredInvoke(delegate
+			{
+				try { result = call(); }
+				catch (Exception e) { error = e; }
+				done.Set();
+			});
+			Assert.True(done.WaitOne(30000), "application thread busy");
+			if (error != null)
+				throw new Exception("on the application thread", error);
+			return result;
+		}
+
+		public static void OnApp(Action call)
+		{
+			OnApp(() => { call(); return 0; });
+		}
+
+		public static void WaitOnApp(Func<bool> condition)
+		{
+			WaitFor(() => OnApp(condition));
+		}
+
+		// A new launch, as Media Center starts the add-in in a new process; the environment is
+		// set up before the add-in is launched.
+		public static YougleInterface Launch(string context, Action<MediaCenterEnvironment> setup = null)
+		{
+			if (host != null)
+				Close();
+			YougleInterface.Active = null;
+			YougleInterface.Watched = 0;
+			lock (requests)
+				requests.Clear();
+			Application.DeferredInvoke(delegate { if (setup != null) setup(AddInHost.Current.MediaCenterEnvironment); });
+			host = new Thread(() => MediaCenterHost.Program.Main(new string[] { context }));
+			host.SetApartmentState(ApartmentState.STA);
+			host.Start();
+			WaitFor(() => YougleInterface.Active != null);
+			YougleInterface iface = YougleInterface.Active;
+			WaitOnApp(() => iface.Providers.Options != null);
+			return iface;
+		}
+
+		public static void Close()
+		{
+			OnApp(() => YougleInterface.Active.Close());
+			Assert.True(host.Join(30000), "host still running");
+			host = null;
+		}
+
+		public static List<string> Providers(YougleInterface iface)
+		{
+			return OnApp(() =>
+			{
+				List<string> names = new List<string>();
+				foreach (YougleSourceObject S in iface.Providers.Options)
+					names.Add(S.Name);
+				return names;
+			});
+		}
+
+		// Chooses a source by name and opens it, as the source list page does.
+		public static void Open(YougleInterface iface, string name)
+		{
+			OnApp(() =>
+			{
+				foreach (YougleSourceObject S in iface.Providers.Options)
+					if (S.Name == name)
+						iface.Providers.Chosen = S;
+				iface.LoadNewSource();
+			});
+		}
+
+		public static List<string> Movies(YougleInterface iface)
+		{
+			return OnApp(() =>
+			{
+				List<string> names = new List<string>();
+				foreach (YougleMovieObject M in iface.Movies.Options)
+					names.Add(M.Name);
+				return names;
+			});
+		}
+
+		// The texts offered at one level of the filter list.
+		public static List<string> Level(YougleInterface iface, int level)
+		{
+			return OnApp(() =>
+			{
+				List<string> texts = new List<string>();
+				foreach (object V in ((YougleSubFilter)iface.SubFilters.Options[level]).Values.Options)
+					texts.Add(V is YougleFilterValue ? ((YougleFilterValue)V).Text : V.ToString());
+				return texts;
+			});
+		}
+
+		// Chooses a value at one level and clicks it, as the filter page does.
+		public static void Pick(YougleInterface iface, int level, string text)
+		{
+			OnApp(() =>
+			{
+				iface.SubFilters.ChosenIndex = level;
+				Choice values = ((YougleSubFilter)iface.SubFilters.Options[level]).Values;
+				foreach (object V in values.Options)
+					if (V is YougleFilterValue && ((YougleFilterValue)V).Text == text)
+					{
+						values.Chosen = V;
+						break;
+					}
+				iface.SubFilterClick();
+			});
+		}
+	}
+}
