@@ -73,7 +73,7 @@ namespace YougleVista
 
 				// Trailing separator added so the prefix test below cannot match a sibling folder
 				// whose name merely starts with this one.
-				String	Folder = System.IO.Path.GetFullPath(Path).TrimEnd('\\') + "\\";
+				String	Folder = System.IO.Path.GetFullPath(Path).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
 
 				Path = Path + "\\" + MakeValidFileName(Name);
 
