@@ -70,6 +70,7 @@ namespace Yougle.Tests
 
 		public static void Stop()
 		{
+			StopDownloaders();
 			web.Kill();
 			Directory.Delete(WebRoot, true);
 		}
@@ -113,6 +114,33 @@ namespace Yougle.Tests
 		public static void Serve(string hostAndPath, string content)
 		{
 			Serve(hostAndPath, Encoding.UTF8.GetBytes(content));
+		}
+
+		// The downloader as its users start it: from InstallLocation, under mono.
+		public static Process StartDownloader()
+		{
+			ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Bin + "Yougle Video Downloader.exe\"");
+			start.UseShellExecute = false;
+			return Process.Start(start);
+		}
+
+		public static bool DownloaderListening()
+		{
+			try
+			{
+				new TcpClient("127.0.0.1", 8092).Close();
+				return true;
+			}
+			catch (SocketException)
+			{
+				return false;
+			}
+		}
+
+		public static void StopDownloaders()
+		{
+			Process.Start("pkill", "-f \"Yougle Video Downloader.exe\"").WaitForExit();
+			WaitFor(() => !DownloaderListening());
 		}
 
 		public static void InstallTestSources()
@@ -165,6 +193,8 @@ namespace Yougle.Tests
 			if (host != null)
 				Close();
 			YougleInterface.Active = null;
+			YougleInterface.DLQueue = null;
+			YougleInterface.DLThread = null;
 			YougleInterface.Watched = 0;
 			lock (requests)
 				requests.Clear();
