@@ -317,7 +317,7 @@ namespace YougleVista {
 
             // We need to determine if this is the first time this copy is started - or are there multiple instances runnind?
             bool FirstLoad = true;
-            if (Active == null) {
+            if (Active == null || Active == this) {
                 Active = this;
             } else {
                 FirstLoad = false;
@@ -329,7 +329,7 @@ namespace YougleVista {
                 for (int a=0; a<Files.Length; a++) {
                     if ((Files[a] != ".") && (Files[a] != "..")) {
                         int pos = -1;
-                        pos = Files[a].LastIndexOf('\\');
+                        pos = Math.Max(Files[a].LastIndexOf('\\'), Files[a].LastIndexOf('/'));
                         string SourceFileName = Files[a].Substring(pos + 1);
                         if (SourceFileName != "Incoming.txt") {
                             try {
