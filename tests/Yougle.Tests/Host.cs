@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Microsoft.MediaCenter;
@@ -186,16 +187,16 @@ namespace Yougle.Tests
 			WaitFor(() => OnApp(condition));
 		}
 
-		// A new launch, as Media Center starts the add-in in a new process; the environment is
-		// set up before the add-in is launched.
+		// A new launch, as Media Center starts the add-in in a new process, so the add-in's
+		// statics start empty (the log stays open); the environment is set up before the
+		// add-in is launched.
 		public static YougleInterface Launch(string context, Action<MediaCenterEnvironment> setup = null)
 		{
 			if (host != null)
 				Close();
-			YougleInterface.Active = null;
-			YougleInterface.DLQueue = null;
-			YougleInterface.DLThread = null;
-			YougleInterface.Watched = 0;
+			foreach (FieldInfo field in typeof(YougleInterface).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+				if (!field.IsLiteral && field.Name != "LogFile")
+					field.SetValue(null, null);
 			lock (requests)
 				requests.Clear();
 			Application.DeferredInvoke(delegate { if (setup != null) setup(AddInHost.Current.MediaCenterEnvironment); });
