@@ -21,6 +21,7 @@ namespace Yougle.Tests
 			Serve("clips.example/big.avi", new byte[6000000]);
 			Serve("clips.example/small.mp4", new byte[1000]);
 			Serve("clips.example/notes.txt", "no video");
+			Serve("clips.example/cover.jpg", new byte[100]);
 			Serve("clips.example/trailer.flv.txt", "flash");
 		}
 
@@ -49,6 +50,7 @@ namespace Yougle.Tests
 			queue.StartDownload("http://clips.example/big.avi", Folder + "big");
 			queue.StartDownload("http://clips.example/big.avi", Folder + "again");
 			queue.StartDownload("http://clips.example/notes.txt", Folder + "notes");
+			queue.StartDownload("http://clips.example/cover.jpg", Folder + "cover");
 			queue.StartDownload("http://clips.example/trailer.flv.txt", Folder + "trailer");
 			queue.StartDownload("http://clips.example/small.mp4", Folder + "small");
 			WaitFor(() => queue.GetDownloadStatus() == null);

@@ -212,6 +212,7 @@ namespace Yougle_Video_Downloader
                             Extension);
                         Writer.Flush();
                     }
+                    response.Close();
                     DownloadThread = null;
                     Downloads.Remove(Downloads[0]);
                     StartQueuedDownload();
