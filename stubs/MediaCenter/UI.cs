@@ -45,9 +45,15 @@ namespace Microsoft.MediaCenter.UI
 			}
 		}
 
+		// A list changed in place that has shrunk below the chosen item chooses its first item.
 		public int ChosenIndex
 		{
-			get { return _ChosenIndex; }
+			get
+			{
+				if (_Options != null && _Options.Count > 0 && _ChosenIndex >= _Options.Count)
+					_ChosenIndex = 0;
+				return _ChosenIndex;
+			}
 			set
 			{
 				_ChosenIndex = value;
@@ -59,9 +65,10 @@ namespace Microsoft.MediaCenter.UI
 		{
 			get
 			{
-				if (_Options == null || _ChosenIndex < 0 || _ChosenIndex >= _Options.Count)
+				int index = ChosenIndex;
+				if (_Options == null || index < 0 || index >= _Options.Count)
 					return null;
-				return _Options[_ChosenIndex];
+				return _Options[index];
 			}
 			set
 			{

@@ -184,6 +184,20 @@ namespace Yougle.Tests
 		}
 
 		[Fact]
+		public void SearchAfterBrowsingDeeperFiltersAsksForTheText()
+		{
+			YougleInterface iface = OpenSoapbox();
+			Pick(iface, 0, "channels >");
+			Pick(iface, 1, "animals >");
+			Pick(iface, 2, "top rated >");
+			Pick(iface, 3, "this day");
+			Search(iface, "d", "o", "g", "x");
+			WaitForRequest(Catalog + "Search.aspx?mk=uv-en-us&st=8&sf=Relevance&q=dog" + Paging);
+			WaitFor(() => Movies(iface).SequenceEqual(new[] { "Kitten Search Result", "Second Kitten" }));
+			Close();
+		}
+
+		[Fact]
 		public void AnEmptySearchOrFeedEndsTheListQuietly()
 		{
 			YougleInterface iface = OpenSoapbox();
