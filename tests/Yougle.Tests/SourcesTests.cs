@@ -54,8 +54,9 @@ namespace Yougle.Tests
 			byte[] update = File.ReadAllBytes(Bin + "Soapbox.dll").Concat(new byte[16]).ToArray();
 			Serve(Site + "products/mce/vista/youglevista/sources/Soapbox.dll", update);
 			Serve(List, "<sources>" + Source("MSN Soapbox", "M", "Video", "1.1", "Soapbox.dll") + "</sources>");
+			int mark = Output().Length;
 			Launch("Video");
-			WaitFor(() => Output().Contains("Update Complete: Some sources have been updated."));
+			WaitFor(() => Output().Substring(mark).Contains("Update Complete: Some sources have been updated."));
 			Assert.Equal(update, File.ReadAllBytes(AddIn + "Incoming/Soapbox.dll"));
 			Assert.Equal("1.1", File.ReadAllText(Sources + "MSN Soapbox.version").Trim());
 
