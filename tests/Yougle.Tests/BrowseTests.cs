@@ -32,7 +32,7 @@ namespace Yougle.Tests
 			iface = Launch("Settings");
 			Assert.Equal(new[] { "Filtered Sources", "'Native' Flash Video" }, Providers(iface));
 			Close();
-			Assert.Contains("CloseApplication", Output());
+			Assert.Contains("CloseApplication", Output().Substring(mark));
 		}
 
 		[Fact]
@@ -206,8 +206,8 @@ namespace Yougle.Tests
 			{
 				Search(iface);
 				WaitForRequest(Catalog + "Search.aspx?mk=uv-en-us&st=8&sf=Relevance&q=" + Paging);
-				WaitOnApp(() => iface.Feed.Text == "No More Results");
-				Assert.Empty(Movies(iface));
+				// The feed's message is set on the loading thread, before the list is emptied.
+				WaitOnApp(() => iface.Feed.Text == "No More Results" && iface.Movies.Options.Count == 0);
 				Close();
 			}
 			finally
