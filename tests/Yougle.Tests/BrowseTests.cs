@@ -140,7 +140,7 @@ namespace Yougle.Tests
 		}
 
 		[Fact]
-		public void ATerminalFilterAsksTheCatalogueWithTheJoinedQuery()
+		public void ATerminalFilterAsksTheCatalogueWithTheJoinedQueryAndASearchFollows()
 		{
 			YougleInterface iface = OpenSoapbox();
 			Pick(iface, 0, "lists >");
@@ -152,6 +152,10 @@ namespace Yougle.Tests
 			Pick(iface, 2, "top rated >");
 			Pick(iface, 3, "this day");
 			WaitForRequest(Catalog + "VideoByTag.aspx?mk=uv-en-us&ns=Category&tag=8118b646-92c6-4051-a1eb-40ef4ee49ec1&st=3&sf=DailyCount" + Paging);
+			// A search after the deeper levels were emptied in place.
+			Search(iface, "d", "o", "g", "x");
+			WaitForRequest(Catalog + "Search.aspx?mk=uv-en-us&st=8&sf=Relevance&q=dog" + Paging);
+			WaitFor(() => Movies(iface).SequenceEqual(new[] { "Kitten Search Result", "Second Kitten" }));
 			Close();
 		}
 
@@ -180,20 +184,6 @@ namespace Yougle.Tests
 			WaitForRequest(Catalog + "Search.aspx?mk=uv-en-us&st=8&sf=Relevance&q=cat+" + Paging);
 			WaitFor(() => Movies(iface).SequenceEqual(new[] { "Kitten Search Result", "Second Kitten" }));
 			Assert.Equal(new[] { "enter text", "cat " }, Level(iface, 1));
-			Close();
-		}
-
-		[Fact]
-		public void SearchAfterBrowsingDeeperFiltersAsksForTheText()
-		{
-			YougleInterface iface = OpenSoapbox();
-			Pick(iface, 0, "channels >");
-			Pick(iface, 1, "animals >");
-			Pick(iface, 2, "top rated >");
-			Pick(iface, 3, "this day");
-			Search(iface, "d", "o", "g", "x");
-			WaitForRequest(Catalog + "Search.aspx?mk=uv-en-us&st=8&sf=Relevance&q=dog" + Paging);
-			WaitFor(() => Movies(iface).SequenceEqual(new[] { "Kitten Search Result", "Second Kitten" }));
 			Close();
 		}
 
