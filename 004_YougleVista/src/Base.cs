@@ -332,7 +332,7 @@ namespace YougleVista
             this._ImageURL = Img;
 
             // Only exact upper-case "M", "T" or "A" change the rating. Anything else, including
-            // null, stays General.
+            // null, stays children.
             this._Rating = YougleSourceRating.children;
             if (Rate == "M")
                 this._Rating = YougleSourceRating.mature;
