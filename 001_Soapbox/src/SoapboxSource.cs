@@ -135,10 +135,10 @@ namespace Soapbox
                         {
                             String desc = child.InnerText;
                             // The thumbnail address is cut from the HTML in the description,
-                            // between the text after "img src=" and the start of "title=". It is
-                            // kept only when both markers are found.
+                            // between the text after "img src=" and the start of the "title=" that
+                            // follows it. It is kept only when both markers are found.
                             int idx = desc.IndexOf("img src=");
-                            int idx2 = desc.IndexOf("title=");
+                            int idx2 = desc.IndexOf("title=", Math.Max(idx, 0));
                             if ((idx != -1) && (idx2 != -1))
                             {
                                 // Skips the eight characters of "img src=" so the substring begins
