@@ -60,6 +60,18 @@ namespace Yougle.Tests
 		}
 
 		[Fact]
+		public void ADroppedConnectionKeepsNoFileAndTheQueueGoesOn()
+		{
+			StartDownloader(DroppingProxy("big.avi"));
+			WaitFor(DownloaderListening);
+			DownloadQueue queue = new DownloadQueue();
+			queue.StartDownload("http://clips.example/big.avi", Folder + "big");
+			queue.StartDownload("http://clips.example/small.mp4", Folder + "small");
+			WaitFor(() => queue.GetDownloadStatus() == null);
+			Assert.Equal(new[] { "small.mp4" }, Directory.GetFiles(Folder).Select(Path.GetFileName));
+		}
+
+		[Fact]
 		public void StatusTellsTheCurrentDownloadUntilTheQueueIsEmpty()
 		{
 			StartDownloader();

@@ -117,11 +117,48 @@ namespace Yougle.Tests
 			Serve(hostAndPath, Encoding.UTF8.GetBytes(content));
 		}
 
-		// The downloader as its users start it: from InstallLocation, under mono.
-		public static Process StartDownloader()
+		// A proxy that serves the web stand-in's files itself, with no content type, but resets the
+		// connection halfway through any file whose path ends with `dropped`, as a connection that
+		// drops does. Returns its address.
+		public static string DroppingProxy(string dropped)
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			new Thread(() =>
+			{
+				while (true)
+				{
+					Socket client = listener.AcceptSocket();
+					using (NetworkStream stream = new NetworkStream(client))
+					{
+						StreamReader reader = new StreamReader(stream, Encoding.ASCII);
+						Uri url = new Uri(reader.ReadLine().Split(' ')[1]);
+						while (reader.ReadLine() != "") { }
+						string file = WebRoot + url.Host + Uri.UnescapeDataString(url.AbsolutePath);
+						byte[] content = File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
+						byte[] head = Encoding.ASCII.GetBytes((File.Exists(file) ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found")
+							+ "\r\nContent-Length: " + content.Length + "\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n");
+						stream.Write(head, 0, head.Length);
+						bool drop = url.AbsolutePath.EndsWith(dropped);
+						stream.Write(content, 0, drop ? content.Length / 2 : content.Length);
+						Thread.Sleep(200);
+						if (drop)
+							client.LingerState = new LingerOption(true, 0);
+					}
+					client.Close();
+				}
+			}) { IsBackground = true }.Start();
+			return "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+		}
+
+		// The downloader as its users start it: from InstallLocation, under mono, by default with
+		// the web stand-in as its proxy.
+		public static Process StartDownloader(string proxy = null)
 		{
 			ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Bin + "Yougle Video Downloader.exe\"");
 			start.UseShellExecute = false;
+			if (proxy != null)
+				start.EnvironmentVariables["http_proxy"] = proxy;
 			return Process.Start(start);
 		}
 

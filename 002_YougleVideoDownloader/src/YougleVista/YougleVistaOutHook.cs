@@ -33,20 +33,25 @@ namespace YougleVista
         /// <returns>YougleDownloaderMessage or Null</returns>
         public YougleDownloaderMessage GetCurrentDownload()
         {
-            if (Yougle_Video_Downloader.Program.DMonitor.Downloads.Count == 0)
+            lock (Yougle_Video_Downloader.Program.DMonitor.Downloads)
             {
-                return null;
-            }
+                if (Yougle_Video_Downloader.Program.DMonitor.Downloads.Count == 0)
+                {
+                    return null;
+                }
 
-            YougleDownloaderMessage YDM = new YougleDownloaderMessage();
+                YougleDownloaderMessage YDM = new YougleDownloaderMessage();
 
-            YDM.Title = Yougle_Video_Downloader.Program.DMonitor.Downloads[0].To;
-            YDM.State = ((double)Yougle_Video_Downloader.Program.DMonitor.Downloaded / 
-                (double)Yougle_Video_Downloader.Program.DMonitor.TotalSize).ToString();
-            YDM.URL = Yougle_Video_Downloader.Program.DMonitor.Downloads[0].From;
-            YDM.Destination = Yougle_Video_Downloader.Program.DMonitor.Destination;
+                YDM.Title = Yougle_Video_Downloader.Program.DMonitor.Downloads[0].To;
+                // No size is known before a download starts, or when the server sends none.
+                YDM.State = (Yougle_Video_Downloader.Program.DMonitor.TotalSize == 0 ? 0.0 :
+                    (double)Yougle_Video_Downloader.Program.DMonitor.Downloaded / 
+                    (double)Yougle_Video_Downloader.Program.DMonitor.TotalSize).ToString();
+                YDM.URL = Yougle_Video_Downloader.Program.DMonitor.Downloads[0].From;
+                YDM.Destination = Yougle_Video_Downloader.Program.DMonitor.Destination;
  
-            return YDM;
+                return YDM;
+            }
         }
 
         /// <summary>
@@ -67,14 +72,17 @@ namespace YougleVista
         /// </summary>
         public bool AddDownload(string From, string To)
         {
-            foreach (Yougle_Video_Downloader.Download D in Yougle_Video_Downloader.Program.DMonitor.Downloads)
+            lock (Yougle_Video_Downloader.Program.DMonitor.Downloads)
             {
-                if (D.From == From)
+                foreach (Yougle_Video_Downloader.Download D in Yougle_Video_Downloader.Program.DMonitor.Downloads)
                 {
-                    return true;
+                    if (D.From == From)
+                    {
+                        return true;
+                    }
                 }
+                Yougle_Video_Downloader.Program.DMonitor.Downloads.Add(new Download(From, To, ""));
             }
-            Yougle_Video_Downloader.Program.DMonitor.Downloads.Add(new Download(From, To, ""));
             Yougle_Video_Downloader.Program.DMonitor.ItemsReady.Set();
             return true;
         }

@@ -92,6 +92,7 @@ namespace Yougle_Video_Downloader
                 Shutdown();
                 System.Windows.Forms.Application.Exit();
             }
+            UsedSinceLastPoll = false;
         }
 
         /// <summary>
@@ -213,8 +214,11 @@ namespace Yougle_Video_Downloader
                         Writer.Flush();
                     }
                     response.Close();
-                    DownloadThread = null;
-                    Downloads.Remove(Downloads[0]);
+                    lock (Downloads)
+                    {
+                        DownloadThread = null;
+                        Downloads.Remove(Downloads[0]);
+                    }
                     StartQueuedDownload();
                     return;
 
@@ -242,10 +246,20 @@ namespace Yougle_Video_Downloader
 
                 Stream streamResponse = response.GetResponseStream();
                 BinaryReader binaryReader = new BinaryReader(streamResponse);
-                BinaryWriter binaryWriter = new BinaryWriter(File.Create(FileName));
+                BinaryWriter binaryWriter;
+                try
+                {
+                    binaryWriter = new BinaryWriter(File.Create(FileName));
+                }
+                catch
+                {
+                    response.Close();
+                    throw;
+                }
                 Destination = FileName;
                 TotalSize = TotalContentLength;
 
+                bool Complete = false;
                 try
                 {
                     long BytesWritten = 0;
@@ -267,12 +281,14 @@ namespace Yougle_Video_Downloader
                             Program.Wind.RefreshData();
                         }
                     }
+                    Complete = true;
                 }
                 catch (Exception E)
                 {
                     if (Writer != null)
                     {
                         Writer.WriteLine("   Download Failed: " + E.Message);
+                        Writer.Flush();
                     }
                 }
 
@@ -281,7 +297,12 @@ namespace Yougle_Video_Downloader
                 streamResponse.Close();
                 response.Close();
 
-                if (Writer != null)
+                if (!Complete)
+                {
+                    // a partial file is not kept
+                    File.Delete(FileName);
+                }
+                else if (Writer != null)
                 {
                     Writer.WriteLine("Download Complete - " + Downloaded +
                         " bytes");
@@ -297,8 +318,11 @@ namespace Yougle_Video_Downloader
                 }
             }
 
-            DownloadThread = null;
-            Downloads.Remove(Downloads[0]);
+            lock (Downloads)
+            {
+                DownloadThread = null;
+                Downloads.Remove(Downloads[0]);
+            }
             Program.Wind.RefreshYourself();
             StartQueuedDownload();
         }
@@ -308,10 +332,13 @@ namespace Yougle_Video_Downloader
         /// </summary>
         private void StartQueuedDownload()
         {
-            if (DownloadThread == null && Downloads.Count > 0)
+            lock (Downloads)
             {
-                DownloadThread = new Thread(new ThreadStart(DownloadFunction));
-                DownloadThread.Start();
+                if (DownloadThread == null && Downloads.Count > 0)
+                {
+                    DownloadThread = new Thread(new ThreadStart(DownloadFunction));
+                    DownloadThread.Start();
+                }
             }
         }
         #endregion
