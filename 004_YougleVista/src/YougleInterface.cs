@@ -1158,6 +1158,9 @@ namespace YougleVista {
             int x = ST.IndexOf("<");
             while (x >= 0) {
                 int y = ST.Substring(x).IndexOf(">");
+                if (y == -1) {
+                    break; // a lone '<' is text, not a tag
+                }
                 ST = ST.Remove(x, y + 1);
                 x = ST.IndexOf("<");
             }

@@ -118,7 +118,7 @@ namespace Yougle.Tests
 		{
 			YougleInterface iface = OpenSoapbox();
 			Assert.Equal(new[] { "lists >", "channels >", "search >" }, Level(iface, 0));
-			Assert.Equal(new[] { "Cat & Dog", "Surfing Dog", "Parrot Sings", "Goat Yells", "Horse Dance", "Owl Blinks" }, Movies(iface));
+			Assert.Equal(new[] { "Cat & Dog", "Surfing Dog", "Parrot Sings", "Goat Yells", "Horse Dance <3", "Owl Blinks" }, Movies(iface));
 			YougleMovieObject first = OnApp(() => (YougleMovieObject)iface.Movies.Options[0]);
 			Assert.Equal("http://images.soapbox.msn.com/catdog.jpg ", first.Image);
 			Assert.Equal("Cat & Dog", first.Description);

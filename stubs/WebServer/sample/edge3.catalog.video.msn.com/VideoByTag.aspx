@@ -23,7 +23,7 @@
 <link>http://soapbox.msn.com/video.aspx?vid=00000004-0000-0000-0000-000000000000</link>
 </item>
 <item>
-<title>Horse Dance</title>
+<title>Horse Dance &lt;3</title>
 <description>&lt;a href="http://soapbox.msn.com/video.aspx?vid=00000005-0000-0000-0000-000000000000"&gt;&lt;img src=http://images.soapbox.msn.com/horse.jpg title="horse"&gt;&lt;/a&gt;</description>
 <link>http://soapbox.msn.com/video.aspx?vid=00000005-0000-0000-0000-000000000000</link>
 </item>
