@@ -6,6 +6,7 @@ namespace YougleVista {
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Reflection;
+    using System.Security;
     using System.Threading;
     using System.Web;
     using Microsoft.MediaCenter;
@@ -812,7 +813,7 @@ namespace YougleVista {
                     if (Done) {
                         foreach (object ob in _DownloadFolders.Options) {
                             if ((string)ob != "[None]" && (string)ob != "[Cancel]") {
-                                D.WriteLine("   <folder>" + (string)ob + "</folder>");
+                                D.WriteLine("   <folder>" + SecurityElement.Escape((string)ob) + "</folder>");
                             }
                         }
                     }
@@ -820,15 +821,15 @@ namespace YougleVista {
                     D.WriteLine("<filters>");
                     if (Done) {
                         foreach (SavedFilter SvFilter in SavedFilters) {
-                            D.WriteLine("   <filter source=\"" + SvFilter.Source + "\" category=\"" + SvFilter.Filter + "\" text=\"" + SvFilter.Text + "\" value=\"" + SvFilter.Value + "\" />");
+                            D.WriteLine("   <filter source=\"" + SecurityElement.Escape(SvFilter.Source) + "\" category=\"" + SecurityElement.Escape(SvFilter.Filter) + "\" text=\"" + SecurityElement.Escape(SvFilter.Text) + "\" value=\"" + SecurityElement.Escape(SvFilter.Value) + "\" />");
                         }
                     }
                     D.WriteLine("</filters>");
                     foreach (YougleSource Src in Sources) {
                         if (Src.Settings.Count > 0) {
-                            D.WriteLine ("<sourcesettings source=\""+Src.Name+"\">");
+                            D.WriteLine ("<sourcesettings source=\""+SecurityElement.Escape(Src.Name)+"\">");
                             foreach (string S in Src.Settings.Keys) {
-                                D.WriteLine("   <sourcesetting key=\"" + S + "\" value=\"" + Src.Settings[S] + "\"/>");
+                                D.WriteLine("   <sourcesetting key=\"" + SecurityElement.Escape(S) + "\" value=\"" + SecurityElement.Escape(Src.Settings[S]) + "\"/>");
                             }
                             D.WriteLine ("</sourcesettings>");
                         }
@@ -980,7 +981,7 @@ namespace YougleVista {
             }
             bool Selected = false;
             foreach (YougleFilter YF in ActiveProvider.Filters) {
-                if (YF.Name == FirstFilter) {
+                if (YF.Name.ToLower() == FirstFilter) {
                     SubFilter = YF;
                     Search = SubFilter.Data;
                     if (SubFilter.Data == "^") {
@@ -1055,7 +1056,7 @@ namespace YougleVista {
                     if (FV._Status == 2) {
                         FV.Status = 0;
                     }
-                    if (FV._Text == SubFilter.Name) {
+                    if (FV._Text == SubFilter.Name.ToLower()) {
                         FV.Status = 2;
                     }
                 }
@@ -2017,7 +2018,7 @@ namespace YougleVista {
             }
             string SourceString = "";
             foreach (YougleFilter YF in ActiveProvider.Filters) {
-                if (YF.Name == FirstFilter) {
+                if (YF.Name.ToLower() == FirstFilter) {
                     ParentFilter = YF;
                     SourceString = ParentFilter.Name;
                     break;

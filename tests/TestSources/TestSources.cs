@@ -4,7 +4,7 @@ using YougleSDK;
 
 namespace TestSources
 {
-	// Ten clips a page; the second page is the last.
+	// Ten clips a page; the second page is the last. Its settings offer a quality.
 	public class PagedSource : YougleSource
 	{
 		public PagedSource()
@@ -15,7 +15,13 @@ namespace TestSources
 
 		public override bool Load()
 		{
-			Filters.Add(new YougleFilter("all"));
+			Filters.Add(new YougleFilter("All"));
+			YougleFilter quality = new YougleFilter("quality");
+			quality.Children.Add(new YougleFilter("low"));
+			quality.Children.Add(new YougleFilter("high & low"));
+			YougleFilter settings = new YougleFilter("settings", "^");
+			settings.Children.Add(quality);
+			Filters.Add(settings);
 			return true;
 		}
 

@@ -222,6 +222,37 @@ namespace Yougle.Tests
 				OnApp(() => iface.Movies.ChosenIndex = 19);
 				System.Threading.Thread.Sleep(2500);
 				Assert.Equal(20, Movies(iface).Count);
+				// The source names its filter "All"; the list shows it in lower case.
+				Pick(iface, 0, "all");
+				WaitFor(() => Movies(iface).Count == 10);
+				Close();
+			}
+			finally
+			{
+				File.Delete(Sources + "TestSources.dll");
+			}
+		}
+
+		[Fact]
+		public void ASourceSettingIsKeptForTheNextLaunch()
+		{
+			InstallTestSources();
+			try
+			{
+				YougleInterface iface = Launch("Animations");
+				Open(iface, "Paged Clips");
+				WaitFor(() => Movies(iface).Count == 10);
+				Pick(iface, 0, "settings >");
+				Pick(iface, 1, "quality >");
+				Pick(iface, 2, "high & low");
+				Assert.Equal(2, Status(iface, 2, "high & low"));
+				OnApp(() => iface.ChangeSourceType(0));
+				iface = Launch("Animations");
+				Open(iface, "Paged Clips");
+				WaitFor(() => Movies(iface).Count == 10);
+				Pick(iface, 0, "settings >");
+				Pick(iface, 1, "quality >");
+				Assert.Equal(2, Status(iface, 2, "high & low"));
 				Close();
 			}
 			finally
