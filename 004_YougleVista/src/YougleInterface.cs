@@ -2044,7 +2044,7 @@ namespace YougleVista {
                 // undefined - ignore at the moment - standard sort options take the last named parameter anyway
             }
             int LastName = SourceString.LastIndexOf("|"); // second last bit is the category
-            string Category = SourceString.Substring(0, LastName);
+            string Category = SourceString.Substring(0, Math.Max(LastName, 0)); // none at the top level
             string Text = SourceString.Substring(LastName + 1);
 
             int Removing = -1;
@@ -2072,7 +2072,7 @@ namespace YougleVista {
             } else {
                 // Add it to the listview for this folder - and the XML file ...
                 int p = SourceString.LastIndexOf('|');
-                if (p != -1) { // this *should* never happen
+                if (p != -1) { // a top-level filter is not saved
                     SavedFilter Fltr = new SavedFilter(ActiveProvider.Name, SourceString.Substring(0, p), ParentFilter.Name, ParentFilter.Data);
                     if (AddInHost.Current != null) {
                         AddInHost.Current.MediaCenterEnvironment.Dialog("Your Filter Has Been Saved", "Filter Saved", DialogButtons.Ok, 2000, false);

@@ -276,6 +276,8 @@ namespace Yougle.Tests
 		public void SaveFilterMarksAFilterThatTheSourceOffersAgain()
 		{
 			YougleInterface iface = OpenSoapbox();
+			// A top-level filter is not saved.
+			OnApp(() => iface.SaveFilter());
 			Pick(iface, 0, "lists >");
 			Pick(iface, 1, "most recent");
 			string mostRecent = Catalog + "VideoByTag.aspx?mk=uv-en-us&sf=ActiveStartDate&ns=VideoScrubber&tag=done" + Paging;
