@@ -1902,6 +1902,9 @@ namespace YougleVista {
         }
         //----------------------------------------------------------------------
         public void RemoveSearchLetter(){
+            if (SearchText.Value.Length == 0) {
+                return;
+            }
             SearchText.Value = SearchText.Value.Substring(0, SearchText.Value.Length - 1);
             FirePropertyChanged("SearchText");
         }
@@ -1971,6 +1974,9 @@ namespace YougleVista {
         }
         //----------------------------------------------------------------------
         public void RemoveDownloadDirLetter(){
+            if (DownloadToText.Value.Length == 0) {
+                return;
+            }
             DownloadToText.Value = DownloadToText.Value.Substring(0, DownloadToText.Value.Length - 1);
             FirePropertyChanged("DownloadToText");
         }

@@ -168,8 +168,7 @@ namespace Yougle.Tests
 				iface.SubFilters.ChosenIndex = 2;
 				foreach (string letter in letters)
 					iface.AddSearchLetter(letter);
-				if (letters.Length > 0)
-					iface.RemoveSearchLetter();
+				iface.RemoveSearchLetter();
 				// The text box submits once more for each of the six events a typed letter raises.
 				for (int i = 0; i <= 6; i++)
 					iface.TextEntryDone();

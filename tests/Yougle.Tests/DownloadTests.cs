@@ -113,6 +113,7 @@ namespace Yougle.Tests
 			YougleInterface iface = OpenClipStore();
 			OnApp(() =>
 			{
+				iface.RemoveDownloadDirLetter();
 				foreach (string letter in new[] { "C", "l", "i", "p", "SPACE", "A", "r", "t", "x" })
 					iface.AddDownloadDirLetter(letter);
 				iface.RemoveDownloadDirLetter();
