@@ -639,6 +639,7 @@ namespace YougleVista {
                                 if (System.IO.File.Exists(VerFileName)) {
                                     TextReader CurrentVersion = System.IO.File.OpenText(VerFileName);
                                     SourceVersion = CurrentVersion.ReadToEnd().Trim();
+                                    CurrentVersion.Close();
                                 }
                             }
                             catch {
@@ -657,8 +658,8 @@ namespace YougleVista {
                     // For each of the sources in the installed folder - may not be in online XML file
                     string[] Filenames = Directory.GetFiles(Path + "\\Sources", "*.version");
                     for (int p=0; p<Filenames.Length; p++) {
-                        string n = Filenames[p].Substring(0, Filenames[p].Length - 8);
-                        if (n.ToLower() == nn.Attributes["name"].Value.ToLower()) {
+                        string n = System.IO.Path.GetFileNameWithoutExtension(Filenames[p]);
+                        if (n.ToLower() == nn.Attributes["name"].Value.ToLower() && !SourceNames.Contains(n)) { // not already taken above
                             // This source is in the XML file - so we need to determine if it's the right version
                             string ver = nn.Attributes["version"].Value;
 
@@ -667,6 +668,7 @@ namespace YougleVista {
                             try {
                                 TextReader CurrentVersion = System.IO.File.OpenText(VerFileName);
                                 SourceVersion = CurrentVersion.ReadToEnd().Trim();
+                                CurrentVersion.Close();
                             }
                             catch {
                                 SourceVersion = "";
@@ -688,6 +690,7 @@ namespace YougleVista {
 
             // Download all the new sources - overwriting as we go
             int i = 0;
+            int Updated = 0;
             foreach (string URL in FileNames) {
                 byte[] Buffer = new byte[1024];
                 int pos = URL.LastIndexOf('/');
@@ -713,6 +716,7 @@ namespace YougleVista {
 
                     // Delete the current copy
                     Stream fs = null;
+                    bool Complete = false;
                     try {
                         if (File.Exists(URLPath + FileName)) {
                             File.Delete(URLPath + FileName);
@@ -737,6 +741,7 @@ namespace YougleVista {
                             temp += size;
                         }
                         temp++; // don't need this - just a place to set a break point to inspect the downloaded size
+                        Complete = true;
                     }
                     catch (Exception ex) {
                         System.Diagnostics.Trace.WriteLine(ex.Message);
@@ -749,6 +754,12 @@ namespace YougleVista {
                     }
                     if (dd != null) {
                         dd.Close();
+                    }
+                    if (!Complete) {
+                        // a partial source is neither installed nor recorded
+                        File.Delete(URLPath + FileName);
+                        i++;
+                        continue;
                     }
                     try {
                         if (File.Exists(Path + "\\Sources\\" + SourceNames[i] + ".version")) {
@@ -766,8 +777,9 @@ namespace YougleVista {
                     continue;
                 }
                 i++;
+                Updated++;
             }
-            if (FileNames.Count > 0) {
+            if (Updated > 0) {
                 Application.DeferredInvoke(UpdatesDownloaded, null);
             }
             UpdateThread = null;

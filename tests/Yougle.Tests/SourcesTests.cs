@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using Xunit;
 using YougleVista;
 using static Yougle.Tests.Host;
@@ -55,6 +56,20 @@ namespace Yougle.Tests
 			Serve(Site + "products/mce/vista/youglevista/sources/Soapbox.dll", update);
 			Serve(List, "<sources>" + Source("MSN Soapbox", "M", "Video", "1.1", "Soapbox.dll") + "</sources>");
 			int mark = Output().Length;
+			// A connection that drops halfway through the file leaves the source as it was.
+			WebRequest.DefaultWebProxy = new WebProxy(DroppingProxy("Soapbox.dll"));
+			try
+			{
+				Launch("Video");
+			}
+			finally
+			{
+				WebRequest.DefaultWebProxy = new WebProxy(Environment.GetEnvironmentVariable("http_proxy"));
+			}
+			Assert.False(File.Exists(AddIn + "Incoming/Soapbox.dll"));
+			Assert.False(File.Exists(Sources + "MSN Soapbox.version"));
+			Assert.DoesNotContain("Update Complete", Output().Substring(mark));
+
 			Launch("Video");
 			WaitFor(() => Output().Substring(mark).Contains("Update Complete: Some sources have been updated."));
 			Assert.Equal(update, File.ReadAllBytes(AddIn + "Incoming/Soapbox.dll"));
