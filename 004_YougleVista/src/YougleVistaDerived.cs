@@ -174,12 +174,16 @@ namespace YougleVista
 		}
 
 		/// <summary>
-		/// Removes whatever entry is at the head when the timer fires.
+		/// Removes whatever entry is at the head when the timer fires. The queue and Busy are
+		/// changed from the timer's thread and the callers' threads, under the queue's lock.
 		/// </summary>
 		void	TimerFired		(object cb)
 		{
-			if (Queue.Count > 0)
-				Queue[0].Done();
+			lock (Queue)
+			{
+				if (Queue.Count > 0)
+					Queue[0].Done();
+			}
 		}
 
 		public	QueuedFeedback			Working(string Msg)
@@ -227,9 +231,12 @@ namespace YougleVista
 			FBack.Message = Msg;
 			FBack.Holding = IsHolding;
 
-			Queue.Add(FBack);
+			lock (Queue)
+			{
+				Queue.Add(FBack);
 
-			ProcessQueue();
+				ProcessQueue();
+			}
 
 			return FBack;
 		}
@@ -258,19 +265,22 @@ namespace YougleVista
 
 		public	void			Remove(QueuedFeedback QF)
 		{
-			if (Queue.Count == 0)
-				return;
-
-			// Only removing the head frees the display; dropping a waiting entry leaves the
-			// current one shown.
-			if (QF == Queue[0])
+			lock (Queue)
 			{
-				Busy = false;
+				if (Queue.Count == 0)
+					return;
+
+				// Only removing the head frees the display; dropping a waiting entry leaves the
+				// current one shown.
+				if (QF == Queue[0])
+				{
+					Busy = false;
+				}
+
+				Queue.Remove(QF);
+
+				ProcessQueue();
 			}
-
-			Queue.Remove(QF);
-
-			ProcessQueue();
 		}
 	}
 }
