@@ -192,8 +192,8 @@ namespace YougleVista
                 return false;
 
             // On failure the proxy is dropped and rebuilt, which may restart the downloader, and
-            // the add is retried once. A second failure is only traced, with the first exception's
-            // message.
+            // the add is retried once. A second failure is traced, with the first exception's
+            // message, and returns false.
             try
             {
                 Downloader.AddDownload (From, To);
@@ -208,12 +208,12 @@ namespace YougleVista
                 }
                 catch
                 {
-                    // Don't Care. Do not throw here.
+                    // Do not throw here; the caller is told that nothing was queued.
                     Trace.WriteLine (e.Message);
+                    return false;
                 }
             }
 
-            // The result only reflects that a proxy existed, not whether AddDownload succeeded.
             return true;
         }
 
@@ -498,7 +498,7 @@ namespace YougleVista
         //
         public int CompareTo(object obj) 
         {
-            YougleMovieObject theirObj = (YougleMovieObject) obj;
+            YougleSourceObject theirObj = (YougleSourceObject) obj;
 
             return theirObj.Name.CompareTo (this.Name);
         }

@@ -967,7 +967,7 @@ namespace YougleVista {
                         }
                     }
                     if (anAList2_1.Count == 0) {
-                        anAList2_1.Add(anAList2_1.Add(new YougleFilterValue("none", 0)));
+                        anAList2_1.Add(new YougleFilterValue("none", 0));
                     }
                     Base._Values.Options = anAList2_1;
                     _SubFilters.Options = anAList;
@@ -1510,6 +1510,7 @@ namespace YougleVista {
 
             if (res == "") {
                 ErrorMessage("Video Not Found");
+                DLThread = null;
                 return;
             }
 

@@ -45,7 +45,7 @@ namespace YougleVista
 		/// <summary>
 		/// Saves the picture under My Pictures\Yougle, in a per-provider subfolder unless a
 		/// UserDonated registry value exists, in which case the chosen download folder is used. All
-		/// failures are swallowed.
+		/// failures are swallowed, and a picture that was not read to its end is not kept.
 		/// </summary>
 		public	void	Save()
 		{
@@ -134,10 +134,22 @@ namespace YougleVista
 
 				Stream					ResponseStream = Response.GetResponseStream();
 				BinaryReader			Reader = new BinaryReader(ResponseStream);
-				BinaryWriter			Writer = new BinaryWriter(File.Create(Path));
+				BinaryWriter			Writer;
 
-				// A read or write error stops the copy but keeps what was written; the file is
-				// still flushed and closed below.
+				try
+				{
+					Writer = new BinaryWriter(File.Create(Path));
+				}
+				catch
+				{
+					Response.Close();
+					throw;
+				}
+
+				bool		Complete = false;
+
+				// A read or write error stops the copy; the file is still flushed and closed
+				// below, then deleted.
 				try
 				{
 					Int64		DoneSoFar = 0;
@@ -158,6 +170,8 @@ namespace YougleVista
 
 						count = Reader.Read(InBytes, 0, 2048);
 					}
+
+					Complete = true;
 				}
 				catch (Exception)
 				{
@@ -168,6 +182,12 @@ namespace YougleVista
 
 				ResponseStream.Close();
 				Response.Close();
+
+				if (!Complete)
+				{
+					File.Delete(Path);
+					return;
+				}
 
 				if ((Microsoft.MediaCenter.Hosting.AddInHost.Current != null) )
 					Microsoft.MediaCenter.Hosting.AddInHost.Current.MediaCenterEnvironment.Dialog("This picture has been added to your collection.", "Added", 0, 2000, false);
