@@ -112,10 +112,21 @@ namespace Soapbox
             try
             {
                 HttpWebRequest wreq = (HttpWebRequest)HttpWebRequest.Create(URL);
-                HttpWebResponse wres = (HttpWebResponse)wreq.GetResponse();
-                TextReader streamReader = new StreamReader(wres.GetResponseStream());
-                String feed = streamReader.ReadToEnd();
-                wres.Close();
+                String feed;
+                try
+                {
+                    HttpWebResponse wres = (HttpWebResponse)wreq.GetResponse();
+                    TextReader streamReader = new StreamReader(wres.GetResponseStream());
+                    feed = streamReader.ReadToEnd();
+                    wres.Close();
+                }
+                catch
+                {
+                    // The add-in aborts a list that is still loading when another is asked for.
+                    // The request is aborted too, or its connection stays taken.
+                    wreq.Abort();
+                    throw;
+                }
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(feed);
                 XmlNodeList list = doc.GetElementsByTagName("item");
