@@ -1672,6 +1672,7 @@ namespace YougleVista {
                         HttpWebResponse resp = (HttpWebResponse)q.GetResponse();
                         Stream dd = resp.GetResponseStream();
                         Stream fs = File.Create(URLPath);
+                        Exception Broken = null;
                         try {
                             int temp = 1;
                             while (temp > 0) {
@@ -1680,11 +1681,17 @@ namespace YougleVista {
                                     fs.Write(Buffer, 0, temp);
                                 }
                             }
-                        } catch {
+                        } catch (Exception ex) {
+                            Broken = ex;
                         }
                         fs.Flush();
                         fs.Close();
                         dd.Close();
+                        if (Broken != null) {
+                            // a partial source is neither installed nor recorded
+                            File.Delete(URLPath);
+                            throw Broken;
+                        }
 
                         // write the version number ....              
                         try {

@@ -139,7 +139,7 @@ namespace Yougle.Tests
 						byte[] head = Encoding.ASCII.GetBytes((File.Exists(file) ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found")
 							+ "\r\nContent-Length: " + content.Length + "\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n");
 						stream.Write(head, 0, head.Length);
-						bool drop = url.AbsolutePath.EndsWith(dropped);
+						bool drop = file.EndsWith(dropped);
 						stream.Write(content, 0, drop ? content.Length / 2 : content.Length);
 						Thread.Sleep(200);
 						if (drop)

@@ -99,6 +99,20 @@ namespace Yougle.Tests
 			OnApp(() => iface.SourceType = 3);
 			Open(iface, "Get More Sources");
 			Assert.Equal(new[] { "Paged Clips", "Late Cartoons", "Back To Installed Sources" }, Providers(iface));
+			// A connection that drops halfway through the file installs nothing.
+			int mark = Output().Length;
+			WebRequest.DefaultWebProxy = new WebProxy(DroppingProxy("Paged Clips.dll"));
+			try
+			{
+				Open(iface, "Paged Clips");
+				WaitFor(() => Output().Substring(mark).Contains("Error Downloading: Could Not Download Source"));
+			}
+			finally
+			{
+				WebRequest.DefaultWebProxy = new WebProxy(Environment.GetEnvironmentVariable("http_proxy"));
+			}
+			Assert.False(File.Exists(Sources + "Paged Clips.dll"));
+			WaitFor(() => { Open(iface, "Get More Sources"); return Providers(iface).Contains("Late Cartoons"); });
 			Open(iface, "Paged Clips");
 			WaitFor(() => Providers(iface).Contains("Paged Clips"));
 			Assert.Equal(TestSourcesDll, File.ReadAllBytes(Sources + "Paged Clips.dll"));
