@@ -479,9 +479,9 @@ namespace YougleVista {
             FirePropertyChanged("AutoLoad");
             Movies.Options.Clear();
             Reset();
-            // If only one filter, which has no children - then start automatically
+            // If no filter, or only one, which has no children - then start automatically
             bool Added = false;
-            if ((ActiveProvider.Filters.Count == 1) && (ActiveProvider.Filters[0].Children.Count == 0)) {
+            if ((ActiveProvider.Filters.Count == 0) || ((ActiveProvider.Filters.Count == 1) && (ActiveProvider.Filters[0].Children.Count == 0))) {
                 LoadPage(); Added = true;
             }
             if (!Added) {
@@ -1002,6 +1002,9 @@ namespace YougleVista {
                     }
                     break;
                 }
+            }
+            if (SubFilter == null) {
+                return; // 'none', offered by a source with no filters
             }
             for (int d = 1; d <= indx; d++) {
                 YougleSubFilter Filter = (YougleSubFilter)_SubFilters.Options[d];

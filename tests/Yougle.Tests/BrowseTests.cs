@@ -50,6 +50,10 @@ namespace Yougle.Tests
 				Assert.Equal(0, iface.SourceType);
 				OnApp(() => iface.SourceType = 1);
 				Assert.Equal(new[] { "Radio Waves", "Get More Sources" }, Providers(iface));
+				// A source with no filters lists its media at once, and offers 'none'.
+				Open(iface, "Radio Waves");
+				WaitOnApp(() => iface.Feed.Text == "No More Results");
+				Pick(iface, 0, "none");
 				OnApp(() => iface.ChangeSourceType(+1));
 				Assert.Equal(new[] { "Photo Wall", "Get More Sources" }, Providers(iface));
 				OnApp(() => iface.ChangeSourceType(+1));
