@@ -29,17 +29,17 @@ namespace Yougle_Video_Downloader
         #region Constructor
         public DLMonitor()
         {
-            string Logggging = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            Logggging += @"\Push-A-Button\Yougle Vista\";
+            string LogFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            LogFolder += @"\Push-A-Button\Yougle Vista\";
             try
             {
-                Writer = File.AppendText(Logggging + "Downloads.log");
+                Writer = File.AppendText(LogFolder + "Downloads.log");
             }
             catch
             {
                 try
                 {
-                    Writer = File.CreateText(Logggging + "Downloads.log");
+                    Writer = File.CreateText(LogFolder + "Downloads.log");
                 }
                 catch
                 {
