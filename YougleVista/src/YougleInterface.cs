@@ -956,20 +956,20 @@ namespace YougleVista {
                     Base._Desc = "Filter Type";
 
                     // First level is set - from the array of YougleFilter objects in the active source
-                    ArrayListDataSet anAList2_1 = new ArrayListDataSet();
+                    ArrayListDataSet BaseValues = new ArrayListDataSet();
                     // Step Two - set with sort options
-                    anAList2_1.Clear();
+                    BaseValues.Clear();
                     foreach (YougleFilter aFilter in ActiveProvider.Filters) {
                         if (aFilter.Children != null && aFilter.Children.Count > 0) {
-                            anAList2_1.Add(new YougleFilterValue(aFilter.Name.ToLower() + " >", 0));
+                            BaseValues.Add(new YougleFilterValue(aFilter.Name.ToLower() + " >", 0));
                         } else {
-                            anAList2_1.Add(new YougleFilterValue(aFilter.Name.ToLower(), 0));
+                            BaseValues.Add(new YougleFilterValue(aFilter.Name.ToLower(), 0));
                         }
                     }
-                    if (anAList2_1.Count == 0) {
-                        anAList2_1.Add(new YougleFilterValue("none", 0));
+                    if (BaseValues.Count == 0) {
+                        BaseValues.Add(new YougleFilterValue("none", 0));
                     }
-                    Base._Values.Options = anAList2_1;
+                    Base._Values.Options = BaseValues;
                     _SubFilters.Options = anAList;
 
                     FirePropertyChanged("SubFilters");
