@@ -89,7 +89,6 @@ namespace Soapbox
         public override bool GetMedia(int page)
         {
             Movies.Clear();
-            string Query = this.Query;
             // The query holds the filter data picked at each level, tab-separated; the first piece
             // is the page path with its fixed query string, the rest are extra arguments.
             string[] QArgs = Query.Split('\t');

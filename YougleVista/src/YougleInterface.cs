@@ -1295,8 +1295,7 @@ namespace YougleVista {
                     Assembly sourceAssembly = Assembly.LoadFile(FileName);
                     foreach (System.Type sourceType in sourceAssembly.GetTypes()) {
                         if (sourceType.IsClass && !sourceType.IsNotPublic && sourceType.BaseType.Name == "YougleSource") {
-                            object o = Activator.CreateInstance(sourceType);
-                            YougleSource Src = (YougleSource)o;
+                            YougleSource Src = (YougleSource)Activator.CreateInstance(sourceType);
                             if (Src.Valid()) {
                                 Sources.Add(Src);
                             }
