@@ -390,7 +390,7 @@ namespace YougleVista
             args ["Yougle"] = IFace;
             try
             {
-                String ReqRootPage = (String) ((Dictionary <string, object>) host.ApplicationContext.EntryPointInfo)["context"];
+                String ReqRootPage = (String) host.ApplicationContext.EntryPointInfo["context"];
                 // A null context, or a non-empty one other than the five names, loads no page. A
                 // missing "context" entry or a failed cast falls to the catch and loads the
                 // loading screen.

@@ -2007,7 +2007,7 @@ namespace YougleVista {
         public void AddDownloadDir(){
             _DownloadFolders.Options.Remove(_DownloadFolders.Options[0]);
             _DownloadFolders.Options.Remove(_DownloadFolders.Options[_DownloadFolders.Options.Count - 1]);
-            _DownloadFolders.Options.Add((string)_DownloadToText.Value);
+            _DownloadFolders.Options.Add(_DownloadToText.Value);
             ((ArrayListDataSet)_DownloadFolders.Options).Sort();
             _DownloadFolders.Options.Insert(0, "[None]");
             _DownloadFolders.Options.Add("[Cancel]");

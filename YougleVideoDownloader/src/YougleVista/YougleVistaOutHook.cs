@@ -46,7 +46,7 @@ namespace YougleVista
                 // No size is known before a download starts, or when the server sends none.
                 YDM.State = (Yougle_Video_Downloader.Program.DMonitor.TotalSize == 0 ? 0.0 :
                     (double)Yougle_Video_Downloader.Program.DMonitor.Downloaded / 
-                    (double)Yougle_Video_Downloader.Program.DMonitor.TotalSize).ToString();
+                    Yougle_Video_Downloader.Program.DMonitor.TotalSize).ToString();
                 YDM.URL = Yougle_Video_Downloader.Program.DMonitor.Downloads[0].From;
                 YDM.Destination = Yougle_Video_Downloader.Program.DMonitor.Destination;
  
